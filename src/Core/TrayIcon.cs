@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace WellaZa.Core;
 
 /// <summary>
-/// The notification-area icon (Shell_NotifyIcon). The window is subclassed to receive the icon's
+/// The notification-area icon (Shell_NotifyIcon). The window procedure is wrapped to receive the icon's
 /// callback message: a left click asks to show the window, a right click opens a menu whose texts
 /// come from the callback each time, so they follow the connection state and the language.
 /// </summary>
@@ -14,6 +14,7 @@ public sealed class TrayIcon : IDisposable
     public event Action<Command>? Invoked;
 
     private const int WmCallback = 0x8000 + 1;   // WM_APP + 1
+    private const int GwlpWndProc = -4;
     private const int WmLButtonUp = 0x0202, WmRButtonUp = 0x0205;
     private const int NimAdd = 0, NimModify = 1, NimDelete = 2;
     private const int NifMessage = 0x1, NifIcon = 0x2, NifTip = 0x4, NifInfo = 0x10;
@@ -24,7 +25,8 @@ public sealed class TrayIcon : IDisposable
     private readonly IntPtr _icon;
     private readonly bool _ownsIcon;
     private readonly Func<(string Show, string Toggle, string Exit)> _menuText;
-    private readonly SubclassProc _proc;   // kept alive for as long as the subclass is installed
+    private readonly WindowProc _proc;   // kept alive for as long as it wraps the window's procedure
+    private readonly IntPtr _previousProc;
     private bool _disposed;
 
     public TrayIcon(IntPtr hwnd, string iconPath, Func<(string Show, string Toggle, string Exit)> menuText)
@@ -35,12 +37,16 @@ public sealed class TrayIcon : IDisposable
         _ownsIcon = _icon != IntPtr.Zero;
         if (!_ownsIcon) _icon = LoadIcon(IntPtr.Zero, (IntPtr)32512);   // IDI_APPLICATION
         _proc = WndProc;
-        if (!SetWindowSubclass(hwnd, _proc, 1, 0))
-            throw new InvalidOperationException("Could not subclass the window for the tray icon.");
         var data = Data(NifMessage | NifIcon | NifTip);
         data.szTip = "MeldaRel";
         if (!Shell_NotifyIcon(NimAdd, ref data))
             throw new InvalidOperationException("Could not add the tray icon.");
+        _previousProc = SetWindowLongPtr(hwnd, GwlpWndProc, Marshal.GetFunctionPointerForDelegate(_proc));
+        if (_previousProc == IntPtr.Zero)
+        {
+            Shell_NotifyIcon(NimDelete, ref data);
+            throw new InvalidOperationException("Could not hook the window for the tray icon.");
+        }
     }
 
     public void ShowBalloon(string title, string text)
@@ -64,11 +70,11 @@ public sealed class TrayIcon : IDisposable
         _disposed = true;
         var data = Data(0);
         Shell_NotifyIcon(NimDelete, ref data);
-        RemoveWindowSubclass(_hwnd, _proc, 1);
+        SetWindowLongPtr(_hwnd, GwlpWndProc, _previousProc);
         if (_ownsIcon) DestroyIcon(_icon);
     }
 
-    private IntPtr WndProc(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam, nuint id, nuint refData)
+    private IntPtr WndProc(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam)
     {
         if (msg == WmCallback)
         {
@@ -79,7 +85,7 @@ public sealed class TrayIcon : IDisposable
             }
             return IntPtr.Zero;
         }
-        return DefSubclassProc(hwnd, msg, wParam, lParam);
+        return CallWindowProc(_previousProc, hwnd, msg, wParam, lParam);
     }
 
     private void ShowMenu()
@@ -136,16 +142,14 @@ public sealed class TrayIcon : IDisposable
     [StructLayout(LayoutKind.Sequential)]
     private struct Point { public int X, Y; }
 
-    private delegate IntPtr SubclassProc(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam, nuint id, nuint refData);
+    private delegate IntPtr WindowProc(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode, EntryPoint = "Shell_NotifyIconW")]
     private static extern bool Shell_NotifyIcon(int message, ref NotifyIconData data);
-    [DllImport("comctl32.dll")]
-    private static extern bool SetWindowSubclass(IntPtr hwnd, SubclassProc proc, nuint id, nuint refData);
-    [DllImport("comctl32.dll")]
-    private static extern bool RemoveWindowSubclass(IntPtr hwnd, SubclassProc proc, nuint id);
-    [DllImport("comctl32.dll")]
-    private static extern IntPtr DefSubclassProc(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
+    private static extern IntPtr SetWindowLongPtr(IntPtr hwnd, int index, IntPtr value);
+    [DllImport("user32.dll", EntryPoint = "CallWindowProcW")]
+    private static extern IntPtr CallWindowProc(IntPtr previous, IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
     [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "LoadImageW")]
     private static extern IntPtr LoadImage(IntPtr instance, string name, uint type, int cx, int cy, uint load);
     [DllImport("user32.dll", EntryPoint = "LoadIconW")]

@@ -87,7 +87,8 @@ public sealed class ProfileTests
         Assert.Null(Store.Active);
         Assert.DoesNotContain(Store.Items, p => p.Id == profile.Id);
         Assert.Equal("", NodeChoice.Get(AppSettings.Load(), key));
-        Assert.StartsWith("free:", (await ActiveConfig.ReloadAsync()).Ok ? ActiveConfig.SourceKey : "");
+        Assert.True((await ActiveConfig.ReloadAsync()).Ok);
+        Assert.StartsWith("free:", ActiveConfig.SourceKey);
     }
 
     [Fact]

@@ -35,10 +35,6 @@ namespace WellaZa
             // Controller messages go to the logs page from now on, before any page or connection
             // is created.
             AppController.LogSink = msg => Pages.LogsPage.AddLog(msg);
-
-            // Heal a proxy we pointed at our local core by a previous run that
-            // did not get to clean up — before anything new is switched on.
-            SystemProxyManager.RepairOnStartup(AppSettings.Current.MixedPort);
         }
 
         private void OnXamlUnhandledException(object sender, Microsoft.UI.Xaml.UnhandledExceptionEventArgs e)
@@ -74,6 +70,10 @@ namespace WellaZa
                 Exit();
                 return;
             }
+
+            // Heal a proxy we pointed at our local core by a previous run that
+            // did not get to clean up — before anything new is switched on.
+            SystemProxyManager.RepairOnStartup(AppSettings.Current.MixedPort);
 
             // A self-test run never starts hidden, skips the entitlement and update checks, and
             // returns right after starting the test.

@@ -17,10 +17,14 @@ public static class SingleInstance
     /// pinged.</summary>
     public static bool TryClaim(Action onAnotherLaunch)
     {
-        var mutex = new Mutex(false, @"Local\" + Name, out var createdNew);
-        if (!createdNew)
+        Mutex? mutex = null;
+        bool createdNew;
+        // A copy running elevated holds a mutex this process may not open: that is another copy too.
+        try { mutex = new Mutex(false, @"Local\" + Name, out createdNew); }
+        catch (UnauthorizedAccessException) { createdNew = false; }
+        if (!createdNew || mutex is null)
         {
-            mutex.Dispose();
+            mutex?.Dispose();
             Ping();
             return false;
         }

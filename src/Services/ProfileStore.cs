@@ -13,10 +13,6 @@ public sealed class ProfileStore
     /// <summary>The one HTTP client for profile downloads.</summary>
     private static readonly HttpClient Http = CreateClient();
 
-    /// <summary>The process-wide store, shared by every page that reads or
-    /// edits profiles.</summary>
-    public static ProfileStore Shared { get; } = Load();
-
     /// <summary>
     /// One client reused for every download, so repeated fetches share its connection pool instead
     /// of opening new sockets.
@@ -35,6 +31,10 @@ public sealed class ProfileStore
     private static readonly string StorePath = Path.Combine(StoreDir, "profiles.json");
     private static readonly JsonSerializerOptions Json =
         new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
+
+    /// <summary>The process-wide store, shared by every page that reads or
+    /// edits profiles.</summary>
+    public static ProfileStore Shared { get; } = Load();
 
     /// <summary>
     /// Public setters let System.Text.Json fill Items and ActiveId when Load deserializes the whole

@@ -32,6 +32,14 @@ public sealed class ProfileTests
     }
 
     [Fact]
+    public void CustomProfiles_SavedByAnEarlierRun_AreLoadedWithTheActiveOne()
+    {
+        Assert.Equal(SavedProfiles[1].Url, ActiveAtLaunch?.Url);
+        Assert.Equal(SavedProfiles.Select(p => p.Id), Store.Items.Select(p => p.Id).Where(id => id.StartsWith("saved-")));
+        Assert.DoesNotContain(Store.Items, p => p.Id == "no-url");
+    }
+
+    [Fact]
     public async Task CustomProfile_AddedUsedAndReloaded_RecordsTheFetch()
     {
         var body = Servers.Config(2);

@@ -3,8 +3,8 @@
 // serves the part the app uses: the Clash API at experimental.clash_api.external_controller (Bearer
 // secret checked) with the config's groups and servers, and the mixed inbound as an HTTP proxy
 // (CONNECT and plain) that goes out directly, or through HTTPS_PROXY / HTTP_PROXY when set, and
-// counts the bytes. It prints log lines at the configured level. Routing rules, DNS and tun are
-// read and ignored, and a log line says so. It does not speak any proxy protocol to the servers.
+// counts the bytes. It prints log lines at the configured level. It refuses at start the shapes the
+// current core has removed; routing rules, DNS and tun are otherwise ignored, and a log line says so. It does not speak any proxy protocol to the servers.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
@@ -35,6 +35,25 @@ catch (Exception ex)
     return 1;
 }
 minLevel = Array.IndexOf(levels, (string?)config["log"]?["level"] ?? "info");
+
+// The shapes a current core has removed, and a rule set that no route.rule_set declares, stop it
+// at start as they stop the real one.
+var rules = config["route"]?["rules"]?.AsArray().Select(r => r!.AsObject()).ToList() ?? [];
+var declared = (config["route"]?["rule_set"]?.AsArray() ?? []).Select(r => (string?)r!["tag"]).ToHashSet();
+var refused = (config["outbounds"]?.AsArray() ?? []).Select(o => (string?)o!["type"])
+    .Where(t => t is "block" or "dns").Select(t => $"outbound type {t} has been removed")
+    .Concat(rules.SelectMany(r => r.Select(p => p.Key)).Where(k => k is "geosite" or "geoip")
+        .Select(k => $"route rule item {k} has been removed"))
+    .Concat((config["dns"]?["servers"]?.AsArray() ?? []).Where(d => d!["address"] is not null)
+        .Select(d => $"dns server {d!["tag"]}: legacy address has been removed"))
+    .Concat(rules.SelectMany(r => r["rule_set"]?.AsArray() ?? []).Select(t => (string)t!)
+        .Where(t => !declared.Contains(t)).Select(t => $"rule-set not found: {t}"))
+    .FirstOrDefault();
+if (refused is not null)
+{
+    Log("fatal", $"decode config at {configPath}: {refused}");
+    return 1;
+}
 
 // Groups and servers, by tag.
 var groups = new Dictionary<string, (string Type, List<string> Members)>();

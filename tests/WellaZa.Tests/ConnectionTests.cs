@@ -87,7 +87,7 @@ public sealed class ConnectionTests : IDisposable
         var s = AppSettings.Load();
         (s.EnableTun, s.BypassLan, s.BlockAds, s.Region, s.Ipv6Mode) = (true, true, true, "ir", "prefer");
         (s.Dns, s.DirectDns, s.BalancerStrategy, s.ConnectionTestUrl, s.LogLevel) =
-            ("9.9.9.9", "8.8.8.8", "round-robin", "http://probe.example/204", "debug");
+            ("tls://dns.example:853", "8.8.8.8", "round-robin", "http://probe.example/204", "debug");
         s.NodeChoices["custom:all"] = tags[1];
         s.Save();
         try
@@ -98,18 +98,23 @@ public sealed class ConnectionTests : IDisposable
             Assert.Equal("debug", (string?)c["log"]!["level"]);
             Assert.Equal([("mixed", s.MixedPort), ("tun", 0)], c["inbounds"]!.AsArray().Select(i => ((string)i!["type"]!, (int?)i["listen_port"] ?? 0)));
             var outbounds = c["outbounds"]!.AsArray();
-            Assert.Equal(["select", "auto", .. tags, "direct", "block"], outbounds.Select(o => (string)o!["tag"]!));
+            Assert.Equal(["select", "auto", .. tags, "direct"], outbounds.Select(o => (string)o!["tag"]!));
             Assert.Equal(tags[1], (string?)outbounds[0]!["default"]);
             Assert.Equal(["auto", .. tags], outbounds[0]!["outbounds"]!.AsArray().Select(t => (string)t!));
             Assert.Equal(("loadbalance", "round-robin", "http://probe.example/204"),
                 ((string)outbounds[1]!["type"]!, (string)outbounds[1]!["strategy"]!, (string)outbounds[1]!["url"]!));
             Assert.Equal(JsonNode.Parse(content)!["outbounds"]![1]!.ToJsonString(), outbounds[2]!.ToJsonString());
-            Assert.Equal("""[{"ip_is_private":true,"outbound":"direct"},{"geosite":["category-ads-all"],"outbound":"block"},{"geosite":["ir"],"geoip":["ir"],"outbound":"direct"}]""",
-                c["route"]!["rules"]!.ToJsonString());
-            Assert.Equal("select", (string?)c["route"]!["final"]);
+            var route = c["route"]!;
+            Assert.Equal("""[{"ip_is_private":true,"outbound":"direct"},{"rule_set":["geosite-category-ads-all"],"action":"reject"},{"domain_suffix":[".ir"],"outbound":"direct"},{"rule_set":["geoip-ir"],"outbound":"direct"}]""",
+                route["rules"]!.ToJsonString());
+            Assert.Equal(["geosite-category-ads-all", "geoip-ir"], route["rule_set"]!.AsArray().Select(r => (string)r!["tag"]!));
+            Assert.Equal("""{"type":"remote","tag":"geoip-ir","format":"binary","url":"https://raw.githubusercontent.com/SagerNet/sing-geoip/rule-set/geoip-ir.srs","download_detour":"select"}""",
+                route["rule_set"]![1]!.ToJsonString());
+            Assert.Equal(("select", "direct"), ((string?)route["final"], (string?)route["default_domain_resolver"]));
             var dns = c["dns"]!;
-            Assert.Equal(("9.9.9.9", "8.8.8.8", "prefer_ipv6"),
-                ((string)dns["servers"]![0]!["address"]!, (string)dns["servers"]![1]!["address"]!, (string)dns["strategy"]!));
+            Assert.Equal("""[{"tag":"remote","type":"tls","server":"dns.example","server_port":853,"detour":"select"},{"tag":"direct","type":"udp","server":"8.8.8.8"}]""",
+                dns["servers"]!.ToJsonString());
+            Assert.Equal("prefer_ipv6", (string?)dns["strategy"]);
             Assert.Equal($"127.0.0.1:{s.ClashApiPort}", (string?)c["experimental"]!["clash_api"]!["external_controller"]);
             Assert.Equal(32, ((string)c["experimental"]!["clash_api"]!["secret"]!).Length);
         }

@@ -17,14 +17,18 @@ public static class SingleInstance
     /// pinged.</summary>
     public static bool TryClaim(Action onAnotherLaunch)
     {
-        Mutex? mutex = null;
+        Mutex mutex;
         bool createdNew;
         // A copy running elevated holds a mutex this process may not open: that is another copy too.
         try { mutex = new Mutex(false, @"Local\" + Name, out createdNew); }
-        catch (UnauthorizedAccessException) { createdNew = false; }
-        if (!createdNew || mutex is null)
+        catch (UnauthorizedAccessException)
         {
-            mutex?.Dispose();
+            Ping();
+            return false;
+        }
+        if (!createdNew)
+        {
+            mutex.Dispose();
             Ping();
             return false;
         }

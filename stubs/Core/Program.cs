@@ -71,7 +71,7 @@ foreach (var o in config["outbounds"]?.AsArray() ?? [])
     }
     else servers[tag] = (type, (string?)o["server"] ?? "", (int?)o["server_port"] ?? 0);
 }
-if (config["route"]?["rules"]?.AsArray().Count > 0 || config["dns"] is not null ||
+if (rules.Count > 0 || config["dns"] is not null ||
     config["inbounds"]!.AsArray().Any(i => (string?)i!["type"] == "tun"))
     Log("warn", "stand-in core: route rules, dns and tun inbound are read and ignored");
 
@@ -175,7 +175,6 @@ static string ApiType(string type) => type switch
 {
     "urltest" => "URLTest",
     "loadbalance" => "LoadBalance",
-    "block" => "Reject",
     _ => char.ToUpperInvariant(type[0]) + type[1..],
 };
 

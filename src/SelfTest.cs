@@ -132,7 +132,7 @@ namespace WellaZa
             {
                 TextBlock t   => t.Text,
                 ContentControl c when c.Content is string s => s,
-                TextBox tb    => (tb.Header as string) ?? tb.PlaceholderText,
+                TextBox tb    => tb.Header as string,
                 ToggleSwitch ts => ts.Header as string,
                 ComboBox cb   => cb.Header as string,
                 NavigationViewItem nvi => nvi.Content as string,
@@ -142,6 +142,9 @@ namespace WellaZa
             // recorded as "Home_Title".
             if (!string.IsNullOrEmpty(text) && RawKey.IsMatch(text.Trim()))
                 found.Add(text.Trim());
+            // A text box's placeholder is checked as well as its header.
+            if (node is TextBox box && !string.IsNullOrEmpty(box.PlaceholderText) && RawKey.IsMatch(box.PlaceholderText.Trim()))
+                found.Add(box.PlaceholderText.Trim());
             int n = VisualTreeHelper.GetChildrenCount(node);
             for (int i = 0; i < n; i++) CollectRawKeys(VisualTreeHelper.GetChild(node, i), found);
         }

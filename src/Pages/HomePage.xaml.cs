@@ -220,6 +220,12 @@ public sealed partial class HomePage : Page
                 ConnectingRing.IsActive = false;
                 ConnectingRing.Visibility = Visibility.Collapsed;
                 ConnectButton.IsEnabled = true;
+                ActiveProxyText.Text = L10n.T("Home_NotConnected");
+                CurrentIpText.Text = "—";
+                ProxyTypeText.Text = "";
+                ShowCountry("");
+                DelayIcon.Visibility = Visibility.Collapsed;
+                DelayText.Visibility = Visibility.Collapsed;
                 SetButtonStyle("#FFDC3545", "#66DC3545");
                 break;
         }

@@ -119,7 +119,7 @@ public sealed partial class ProxiesPage : Page
         // While connected, the live connection's source wins over the configured one, so the list
         // matches what is actually running.
         _sourceKey = Vpn.Status == ConnectionStatus.Connected ? Vpn.LiveSourceKey : ActiveConfig.SourceKey;
-        SourceText.Text = ActiveConfig.SourceName.Length > 0 ? L10n.F("Proxies_Source", ActiveConfig.SourceName) : "";
+        SourceText.Text = ActiveConfig.SourceName.Length > 0 && ActiveConfig.SourceKey == _sourceKey ? L10n.F("Proxies_Source", ActiveConfig.SourceName) : "";
 
         ConfigLayout layout;
         if (LiveForThisSource)

@@ -52,24 +52,26 @@ public sealed partial class SettingsPage : Page
             if (UpdateChecker.Available is { } update)
                 ShowUpdate(update);
 
-            if (_handlersAttached)
-                return;
-            _handlersAttached = true;
+            // A second load skips only the handlers; the labels and refreshes below still run.
+            if (!_handlersAttached)
+            {
+                _handlersAttached = true;
 
-            AutoConnectToggle.Toggled += (_, _) => Store(() => _settings.AutoConnect = AutoConnectToggle.IsOn, engine: false);
-            CloseToTrayToggle.Toggled += (_, _) => Store(() => _settings.CloseToTray = CloseToTrayToggle.IsOn, engine: false);
-            AutoIpCheckToggle.Toggled += (_, _) => Store(() => _settings.AutoIpCheck = AutoIpCheckToggle.IsOn);
-            BlockAdsToggle.Toggled += (_, _) => Store(() => _settings.BlockAds = BlockAdsToggle.IsOn);
-            BypassLanToggle.Toggled += (_, _) => Store(() => _settings.BypassLan = BypassLanToggle.IsOn);
-            LaunchAtStartupToggle.Toggled += LaunchAtStartupToggle_Toggled;
-            MixedPortBox.LostFocus += MixedPortBox_LostFocus;
-            DnsBox.LostFocus += (_, _) => StoreText(DnsBox, v => _settings.Dns = v, () => _settings.Dns);
-            DirectDnsBox.LostFocus += (_, _) => StoreText(DirectDnsBox, v => _settings.DirectDns = v, () => _settings.DirectDns);
-            LogLevelBox.SelectionChanged += (_, _) => Store(() => _settings.LogLevel = IndexToLogLevel(LogLevelBox.SelectedIndex));
-            RegionBox.SelectionChanged += (_, _) => Store(() => _settings.Region = Pick(RegionCodes, RegionBox.SelectedIndex));
-            BalancerBox.SelectionChanged += (_, _) => Store(() => _settings.BalancerStrategy = Pick(StrategyCodes, BalancerBox.SelectedIndex));
-            Ipv6Box.SelectionChanged += (_, _) => Store(() => _settings.Ipv6Mode = Pick(Ipv6Codes, Ipv6Box.SelectedIndex));
-            LanguageBox.SelectionChanged += LanguageBox_SelectionChanged;
+                AutoConnectToggle.Toggled += (_, _) => Store(() => _settings.AutoConnect = AutoConnectToggle.IsOn, engine: false);
+                CloseToTrayToggle.Toggled += (_, _) => Store(() => _settings.CloseToTray = CloseToTrayToggle.IsOn, engine: false);
+                AutoIpCheckToggle.Toggled += (_, _) => Store(() => _settings.AutoIpCheck = AutoIpCheckToggle.IsOn);
+                BlockAdsToggle.Toggled += (_, _) => Store(() => _settings.BlockAds = BlockAdsToggle.IsOn);
+                BypassLanToggle.Toggled += (_, _) => Store(() => _settings.BypassLan = BypassLanToggle.IsOn);
+                LaunchAtStartupToggle.Toggled += LaunchAtStartupToggle_Toggled;
+                MixedPortBox.LostFocus += MixedPortBox_LostFocus;
+                DnsBox.LostFocus += (_, _) => StoreText(DnsBox, v => _settings.Dns = v, () => _settings.Dns);
+                DirectDnsBox.LostFocus += (_, _) => StoreText(DirectDnsBox, v => _settings.DirectDns = v, () => _settings.DirectDns);
+                LogLevelBox.SelectionChanged += (_, _) => Store(() => _settings.LogLevel = IndexToLogLevel(LogLevelBox.SelectedIndex));
+                RegionBox.SelectionChanged += (_, _) => Store(() => _settings.Region = Pick(RegionCodes, RegionBox.SelectedIndex));
+                BalancerBox.SelectionChanged += (_, _) => Store(() => _settings.BalancerStrategy = Pick(StrategyCodes, BalancerBox.SelectedIndex));
+                Ipv6Box.SelectionChanged += (_, _) => Store(() => _settings.Ipv6Mode = Pick(Ipv6Codes, Ipv6Box.SelectedIndex));
+                LanguageBox.SelectionChanged += LanguageBox_SelectionChanged;
+            }
         }
         finally
         {

@@ -170,6 +170,12 @@ namespace WellaZa.Services
                 }
 
                 var result = await FirebaseRestAuth.RefreshAsync(refreshToken);
+                // A sign-out while the request was out leaves another token (or none) in place; the
+                // answer then belongs to an ended session and is dropped.
+                if (_refreshToken != refreshToken)
+                {
+                    return null;
+                }
                 if (result.Session == null)
                 {
                     if (result.Outcome == FirebaseAuthOutcome.Rejected)

@@ -173,12 +173,12 @@ namespace WellaZa.Services
             catch (Exception ex)
             {
                 // Fields are reset by hand instead of calling Clear, because Clear would raise
-                // Changed and the finally in ReloadAsync raises it anyway. PremiumFromGrace is not
-                // reset here.
+                // Changed and the finally in ReloadAsync raises it anyway.
                 Content = string.Empty;
                 SourceName = string.Empty;
                 SourceKey = string.Empty;
                 IsPremium = false;
+                PremiumFromGrace = false;
                 return (false, premiumNote + L10n.F("Config_FreeFailed", ex.Message));
             }
         }

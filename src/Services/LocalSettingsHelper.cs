@@ -73,14 +73,18 @@ public static class LocalSettingsHelper
 
     public static string? GetValue(string key)
     {
-        return Load().TryGetValue(key, out var v) ? v : null;
+        lock (_lock) return Load().TryGetValue(key, out var v) ? v : null;
     }
 
     public static void SetValue(string key, string value)
     {
-        // The dictionary is mutated outside the lock; only the file write is serialized.
-        Load()[key] = value;
-        Save();
+        // The lock spans the change and the write, so Save never serializes a dictionary that
+        // another thread is changing.
+        lock (_lock)
+        {
+            Load()[key] = value;
+            Save();
+        }
     }
 
     // Secrets (anything Windows already stores encrypted) go through SecretProtector,
@@ -121,6 +125,6 @@ public static class LocalSettingsHelper
     public static void RemoveValue(string key)
     {
         // Saves only when the key existed, so removing an absent key never touches the disk.
-        if (Load().Remove(key)) Save();
+        lock (_lock) if (Load().Remove(key)) Save();
     }
 }

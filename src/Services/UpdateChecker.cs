@@ -28,8 +28,8 @@ public static class UpdateChecker
         if (PackageInfo.IsPackaged) return null;   // packaged installs update through the store
         try
         {
-            // A cancelled check rethrows OperationCanceledException to the caller; every other
-            // failure is logged and returns null.
+            // A check cancelled by the caller's token rethrows OperationCanceledException to the
+            // caller; every other failure, the client's timeout included, is logged and returns null.
             var json = await Http.GetStringAsync(ManifestUrl, ct);
             var info = Parse(json, L10n.Current);
             // A manifest version equal to or older than the running one publishes nothing and
@@ -41,7 +41,7 @@ public static class UpdateChecker
             Found?.Invoke(info);
             return info;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             AppLog.Write("Update check skipped: " + ex.Message);
             return null;

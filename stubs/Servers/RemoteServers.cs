@@ -67,6 +67,9 @@ public sealed class RemoteServers : IAsyncDisposable
         }
     }
 
+    /// <summary>How long every answer waits before it is made, as on a slow network.</summary>
+    public TimeSpan Delay { get; set; }
+
     /// <summary>The update manifest; null answers 404.</summary>
     public string? Manifest { get; set; }
 
@@ -194,6 +197,11 @@ public sealed class RemoteServers : IAsyncDisposable
     private void Map(WebApplication app)
     {
         const string account = "awsapi.solnera.com", vendor = "api.vendor.example";
+        app.Use(async (ctx, next) =>
+        {
+            await Task.Delay(Delay);
+            await next(ctx);
+        });
         app.MapPost("/auth/send-otp", (OtpRequest r) =>
         {
             var email = r.Email?.Trim().ToLowerInvariant() ?? "";

@@ -123,6 +123,16 @@ public sealed class AccountTests
         Assert.False(Account.IsSignedIn);
         Assert.False(ActiveConfig.HasContent);
 
+        // A refresh still on the network when the user signs out does not sign them back in.
+        await SignInAsync(email);
+        Servers.Delay = TimeSpan.FromMilliseconds(500);
+        var refresh = Account.GetIdTokenAsync(forceRefresh: true);
+        Account.SignOut();
+        Assert.Null(await refresh);
+        Servers.Delay = TimeSpan.Zero;
+        Assert.False(Account.IsSignedIn);
+        Assert.Null(LocalSettingsHelper.GetSecret("fb_refresh_token"));
+
         await SignInAsync(email);
         await SubscriptionService.Shared.GetStatusAsync();
         var token = (string)Private(typeof(AccountService), "_refreshToken").GetValue(Account)!;

@@ -104,6 +104,8 @@ public sealed class ProfileTests
     {
         string Manifest(string version, string host) =>
             JsonSerializer.Serialize(new { version, url = $"https://{host}/MeldaRel-setup.exe", notes = new { en = "Fixes" } });
+        // A short client timeout, set before the checker's first request, so a slow host is quick to test.
+        ((HttpClient)Private(typeof(UpdateChecker), "Http").GetValue(null)!).Timeout = TimeSpan.FromSeconds(1);
         try
         {
             Servers.Manifest = Manifest("99.1.0", "dl.vendor.example");
@@ -116,6 +118,9 @@ public sealed class ProfileTests
             Servers.Manifest = Manifest("99.2.0", "dl.vendor.example.evil.test");
             Assert.Null(await UpdateChecker.CheckAsync());
             Servers.Manifest = null;
+            Assert.Null(await UpdateChecker.CheckAsync());
+            // A host slower than the timeout is a skipped check, not an exception.
+            Servers.Delay = TimeSpan.FromSeconds(2);
             Assert.Null(await UpdateChecker.CheckAsync());
         }
         finally { Servers.Manifest = null; }

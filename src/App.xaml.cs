@@ -103,7 +103,7 @@ namespace WellaZa
             // Portable installs have no MSIX activation to report, so the
             // installer marks its own login entries with an explicit argument.
             if (System.Linq.Enumerable.Any(System.Environment.GetCommandLineArgs(),
-                    a => a.Equals("--autostart", System.StringComparison.OrdinalIgnoreCase)))
+                    a => a.Equals(AutoStart.Argument, System.StringComparison.OrdinalIgnoreCase)))
                 return true;
 
             // Unpackaged runs have no app-lifecycle activation kind, so only the explicit argument

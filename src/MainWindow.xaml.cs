@@ -204,7 +204,7 @@ namespace WellaZa
             if (w == null) return;
             foreach (var obj in w.NavView.MenuItems.Concat(w.NavView.FooterMenuItems))
             {
-                if (obj is NavigationViewItem item && ((item.Tag)?.ToString() == tag))
+                if (obj is NavigationViewItem item && item.Tag?.ToString() == tag)
                 {
                     w.NavView.SelectedItem = item;
                     return;

@@ -233,7 +233,7 @@ public sealed partial class ProxiesPage : Page
             using var gate = new SemaphoreSlim(6);
             // Works on a snapshot, because LoadProxies may clear the collection while probes are
             // still awaiting.
-            var worker = _proxies.ToList().Select(async proxy =>
+            var probes = _proxies.ToList().Select(async proxy =>
             {
                 await gate.WaitAsync();
                 try
@@ -265,12 +265,12 @@ public sealed partial class ProxiesPage : Page
                         var tcp = await MeasureTcpAsync(proxy.Server, proxy.ServerPort);
                         // MeasureTcpAsync reports -1 on failure; mapping it to null shows a
                         // timeout.
-                        DispatcherQueue.TryEnqueue(() => proxy.ShowDelay(tcp >= 0 ? (int?)tcp : null));
+                        DispatcherQueue.TryEnqueue(() => proxy.ShowDelay(tcp >= 0 ? tcp : null));
                     }
                 }
                 finally { gate.Release(); }
             });
-            await Task.WhenAll(worker);
+            await Task.WhenAll(probes);
         }
         catch (Exception) { }
         finally

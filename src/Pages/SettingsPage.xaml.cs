@@ -440,12 +440,10 @@ public sealed partial class SettingsPage : Page
     {
         if (!wasPremium)
             return;
-        var vpn = Vpn;
+        if (Vpn.Status is ConnectionStatus.Connected or ConnectionStatus.Connecting)
+            await Vpn.Disconnect();
 
-        if (vpn.Status is ConnectionStatus.Connected or ConnectionStatus.Connecting)
-            await vpn.Disconnect();
-
-        vpn.DeleteGeneratedConfig();
+        Vpn.DeleteGeneratedConfig();
     }
 
     // Deletes the account server-side after the user confirms.

@@ -162,11 +162,11 @@ namespace WellaZa.Services
             progress?.Invoke(L10n.T("Config_DownloadingFree"));
             try
             {
-                var demo = await PremiumConfigService.Shared.FetchFreeConfigAsync(
+                var free = await PremiumConfigService.Shared.FetchFreeConfigAsync(
                     AppSettings.Current.FreeProfileIndex, ct);
-                FreeCount = demo.Count;
-                var name = FreeName(demo.Index, demo.Title);
-                Set(demo.Body, name, NodeChoice.FreeKey(demo.Index),
+                FreeCount = free.Count;
+                var name = FreeName(free.Index, free.Title);
+                Set(free.Body, name, NodeChoice.FreeKey(free.Index),
                     premium: false, grace: false);
                 return (true, premiumNote + L10n.F("Config_Loaded", name));
             }

@@ -1,9 +1,9 @@
 namespace WellaZa.Services;
 
 /// <summary>
-/// Native Firebase identity, kept in its own store under
-/// %LOCALAPPDATA%\WellaZa.exe\account-session.json (deliberately NOT in the user
-/// profiles folder – see ProfileStore.IsProfileFile for why).
+/// Native Firebase identity. Only its refresh token is kept, as a secret in
+/// %LOCALAPPDATA%\MeldaRel\account.json (see AccountService), not with the user
+/// profiles.
 ///
 /// This replaced keeping a copy of the prototype's browser auth blob. Owning the refresh
 /// token outright is the point: the Firebase Web SDK treats that token as *shared* with

@@ -4,20 +4,19 @@ using WellaZa.Core;
 namespace WellaZa.Services;
 
 /// <summary>
-/// Account-identity store for Premium resolution. ActiveConfig reads GetValue
-/// FIRST and only consults the FirebaseSession when these values are absent —
-/// which is why clearing them is not enough on its own and AccountService
-/// must also signal the session signer (which removes the session file).
+/// Account-identity store for Premium resolution. AccountService keeps the
+/// refresh token here as a secret, with the email and uid beside it, and
+/// removes all three on sign-out.
 ///
-/// Backed by %LOCALAPPDATA%\WellaZa.exe\account.json — the same folder as
-/// the Firebase session file. (This was backed by WinRT ApplicationData, which silently
-/// wrote to a package data-virtualization directory under our runFullTrust identity that
-/// we never read, so account markers written there were always invisible — #87.)
+/// Backed by %LOCALAPPDATA%\MeldaRel\account.json in the app's data folder.
+/// (This was backed by WinRT ApplicationData, which silently wrote to a package
+/// data-virtualization directory under our runFullTrust identity that we never
+/// read, so account markers written there were always invisible — #87.)
 /// </summary>
 public static class LocalSettingsHelper
 {
     /// <summary>
-    /// The same data folder as the Firebase session file.
+    /// The app's data folder, where the other state files live too.
     /// </summary>
     private static readonly string _settingsDir = AppPaths.DataDir;
     private static readonly string _settingsFile = Path.Combine(_settingsDir, "account.json");
